@@ -1,12 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Security;
 using System.Threading;
 using System.Windows;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using WinForms = System.Windows.Forms;
 
 internal static class Program
 {
