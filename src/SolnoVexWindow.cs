@@ -310,12 +310,9 @@ internal sealed class SolnoVexWindow:Window{
     }
 
     async Task StartAsync(){
-        CoreWebView2 browser;
-        string address;
         try{
             if(!File.Exists(Path.Combine(FrontendPath,"index.html")))throw new FileNotFoundException(Text("找不到 SolnoVex 前端目录。","The SolnoVex frontend directory is missing."));
-            address=await StartLocalBackendAsync();
-            appOrigin=address;
+            appOrigin=await StartLocalBackendAsync();
             // A Quit during each await ends startup here, so no browser is created for a window
             // that is closing.
             if(closing)return;
@@ -327,7 +324,7 @@ internal sealed class SolnoVexWindow:Window{
             if(closing)return;
             await view.EnsureCoreWebView2Async(environment);
             if(closing)return;
-            browser=view.CoreWebView2;
+            var browser=view.CoreWebView2;
             browser.Profile.PreferredColorScheme=CoreWebView2PreferredColorScheme.Auto;
             browser.Settings.IsStatusBarEnabled=false;
             // Browser accelerator keys are turned off, which is why the Edit menu sends Ctrl
