@@ -67,7 +67,7 @@ internal sealed class SolnoVexWindow:Window{
         if(closing)return LocalOrigin;
         // The service has to print exactly this line as its first stdout line; anything else,
         // including a different port, counts as a failed start.
-        if(message!="SOLNOVEX_READY http://127.0.0.1:47831")throw new InvalidOperationException(Text("SolnoVex 本机服务启动失败。请检查 Node.js 版本及端口 47831。","SolnoVex local service could not start. Check the Node.js version and port 47831."));
+        if(message!="SOLNOVEX_READY "+LocalOrigin)throw new InvalidOperationException(Text("SolnoVex 本机服务启动失败。请检查 Node.js 版本及端口 47831。","SolnoVex local service could not start. Check the Node.js version and port 47831."));
         // Drains the rest of stdout so the child never blocks on a full pipe; the task is not
         // awaited on purpose, since it runs for the life of the process.
         process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
