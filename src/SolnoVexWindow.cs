@@ -302,10 +302,10 @@ internal sealed class SolnoVexWindow:Window{
         view.Focus();
         // Builds the rest of a DevTools key event with modifiers 2 (Ctrl). The virtual key code is
         // the character code of the upper-case letter, so "C" gives 67, which matches VK_C.
-        var modifiers=",\"modifiers\":2,\"key\":\""+key.ToLowerInvariant()+"\",\"code\":\"Key"+key+"\",\"windowsVirtualKeyCode\":"+((int)key[0]).ToString(CultureInfo.InvariantCulture)+"}";
+        var eventFields=",\"modifiers\":2,\"key\":\""+key.ToLowerInvariant()+"\",\"code\":\"Key"+key+"\",\"windowsVirtualKeyCode\":"+((int)key[0]).ToString(CultureInfo.InvariantCulture)+"}";
         try{
-            await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent","{\"type\":\"rawKeyDown\""+modifiers);
-            await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent","{\"type\":\"keyUp\""+modifiers);
+            await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent","{\"type\":\"rawKeyDown\""+eventFields);
+            await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent","{\"type\":\"keyUp\""+eventFields);
         }catch(InvalidOperationException){}
     }
 
